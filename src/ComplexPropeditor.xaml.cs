@@ -229,24 +229,12 @@ namespace ZenraTra
     /// <summary>
     /// Register the type of list item
     /// </summary>
-    public class PropertyItem
+    public partial class PropertyItem
     {
         /// <summary>
         /// The attributes of the corresponding register commander
         /// </summary>
         public Property PropertyContent { get; set; }
-
-        /// <summary>
-        /// PropertyItem constructor
-        /// </summary>
-        /// <param name="property">Register commander</param>
-        ///
-        public PropertyItem(Property property)
-        {
-            // The list view shows each item through PropertyContent.PropertyName, as set by its
-            // DisplayMemberPath.
-            PropertyContent = property;
-        }
     }
 
     /// <summary>
@@ -537,51 +525,6 @@ namespace ZenraTra
     public partial class PropertyEditorLongString : UserControl, IPropertyEditor
     {
         /// <summary>
-        /// PropertyEditorLongString constructor
-        /// </summary>
-        /// <param name="val">Pass in the bytes type</param>
-        /// <param name="nam">Current attributes of the name</param>
-        public PropertyEditorLongString(byte[] val, string nam)
-        {
-            InitializeComponent();
-
-            List<byte> Rwb = new List<byte>();
-
-            // The text ends at the first zero byte, as in the dependency-name editor.
-            foreach (byte b in val)
-            {
-                if (b == 0)
-                    break;
-
-                Rwb.Add(b);
-            }
-
-            Textview.Text = System.Text.Encoding.UTF8.GetString(Rwb.ToArray<byte>());
-            group.Header = nam;
-        }
-
-        public byte[] GetByteArray()
-        {
-            // Unlike the dependency-name editor, the length follows the text: its UTF-8 bytes plus
-            // one terminating zero, so hello gives 6 bytes.
-            byte[] Result = System.Text.Encoding.UTF8.GetBytes(Textview.Text);
-
-            List<byte> rest = new List<byte>();
-
-            foreach (byte item in Result)
-                rest.Add(item);
-
-            rest.Add(0x00);
-
-            return rest.ToArray();
-        }
-
-        public string GetString()
-        {
-            return Textview.Text;
-        }
-
-        /// <summary>
         /// Button click event
         /// </summary>
         /// <param name="sender">Object sender</param>
@@ -589,15 +532,15 @@ namespace ZenraTra
         private void Edit_Click(object sender, RoutedEventArgs e)
         {
             // Toggles between editable and read-only, with grey text marking the read-only state.
-            if (Textview.IsReadOnly)
+            if (TB_StrContent.IsReadOnly)
             {
-                Textview.Foreground = Brushes.Black;
-                Textview.IsReadOnly = false;
+                TB_StrContent.Foreground = Brushes.Black;
+                TB_StrContent.IsReadOnly = false;
             }
             else
             {
-                Textview.Foreground = Brushes.Gray;
-                Textview.IsReadOnly = true;
+                TB_StrContent.Foreground = Brushes.Gray;
+                TB_StrContent.IsReadOnly = true;
             }
         }
     }

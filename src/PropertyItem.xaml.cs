@@ -21,8 +21,6 @@ namespace ZenraTra
 	/// </summary>
 	public partial class PropertyItem : UserControl
 	{
-		public Property PropertyContent;
-
 		public PropertyItem(Property prop)
 		{
 			PropertyContent = prop;

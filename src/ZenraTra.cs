@@ -17,8 +17,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.IO;
-using HidNative;
-using UsbHid;
 
 
 namespace ZenraTra
@@ -342,7 +340,7 @@ namespace ZenraTra
             var resp = new BtResponse();
             for (int i = 0; i < len; )
             {
-                if (!commandHandler.SendCommand("GET .." + PropertyName + "," + pos.ToString("X8"), null, 2000, 4, out resp))
+                if (!commandHandler.SendCommand("GET .." + PropertyName + "," + (pos + i).ToString("X8"), null, 2000, 4, out resp))
                     break;
                 if (resp.UserParams.Length == 0) break;
                 for (int k = 0; k < resp.UserParams.Length; k++)
@@ -1503,6 +1501,17 @@ namespace ZenraTra
         #region public properties
         public override bool IsSlotType { get { return false; } }
         #endregion
+    }
+
+    /// <summary>
+    /// Names of the properties that every device lists
+    /// </summary>
+    public static class DeviceProperty
+    {
+        /// <summary>
+        /// The property whose value is the device's type, as zero-terminated text
+        /// </summary>
+        public const string DeviceType = "DeviceType";
     }
 
     public class EventDefinitions
