@@ -494,7 +494,8 @@ namespace ZenraTra
         public byte[] GetByteArray()
         {
             // The result is always 32 bytes. Text shorter than that is padded with zeros, so abc
-            // gives 3 bytes and 29 zeros, and text of 32 bytes or more is sent as 32 zero bytes.
+            // gives 3 bytes and 29 zeros, and text of 32 bytes or more keeps the whole characters
+            // within its first 31 bytes, so a terminator always follows.
             byte[] Result = System.Text.Encoding.UTF8.GetBytes(Dropdown.Text);
 
             if (Result.Length < 32)
@@ -509,7 +510,13 @@ namespace ZenraTra
                 return rest.ToArray();
             }
             else
-                return new byte[32];
+            {
+                int cut = 31;
+                while ((Result[cut] & 0xC0) == 0x80) cut--;
+                byte[] bounded = new byte[32];
+                Array.Copy(Result, bounded, cut);
+                return bounded;
+            }
         }
 
         public string GetString()

@@ -1,7 +1,8 @@
 /*
  * Edits a text property held in a 512-byte field through a single text box. The constructor
  * decodes the incoming bytes as UTF-8 up to the first zero byte. Each key release recolors the
- * text by its length. GetByteArray encodes the box back into a zero-padded 512-byte array.
+ * text by its encoded length. GetByteArray encodes the box back into a zero-padded 512-byte
+ * array.
  */
 using System;
 using System.Collections.Generic;
@@ -54,7 +55,8 @@ namespace ZenraTra
 		
 		void TB_StrContent_KeyUp (object sender, KeyEventArgs e)
 		{
-			if ((sender as TextBox).Text.Length > 511)
+			// Counts encoded bytes, which the 512-byte field holds with its terminator.
+			if (Encoding.UTF8.GetByteCount((sender as TextBox).Text) > 511)
 			{
 				(sender as TextBox).Foreground = Brushes.Red;
 			}
@@ -68,7 +70,8 @@ namespace ZenraTra
 		{
 			byte[] arr = Encoding.UTF8.GetBytes (this.TB_StrContent.Text);
 			// Pads the result, so three encoded bytes become those bytes plus 509 zeros; an
-			// encoding of 512 bytes or more gives 512 zero bytes.
+			// encoding of 512 bytes or more keeps the whole characters within its first 511
+			// bytes, followed by zeros.
 			if (arr.Length < 512)
 			{
 				List<byte> a = new List<byte> ();
@@ -84,7 +87,11 @@ namespace ZenraTra
 			}
 			else
 			{
-				return new byte[512];
+				int cut = 511;
+				while ((arr[cut] & 0xC0) == 0x80) cut--;
+				byte[] bounded = new byte[512];
+				Array.Copy(arr, bounded, cut);
+				return bounded;
 			}
 		}
 

@@ -1,7 +1,7 @@
 /*
  * Edits a text property held in a 32-byte field. The constructor shows the bytes before the first
- * zero as UTF-8 text in the box. Each key release turns the text red past 31 characters and green
- * otherwise. GetByteArray turns the box back into exactly 32 bytes.
+ * zero as UTF-8 text in the box. Each key release turns the text red past 31 encoded bytes and
+ * green otherwise. GetByteArray turns the box back into exactly 32 bytes.
  */
 using System;
 using System.Collections.Generic;
@@ -51,9 +51,9 @@ namespace ZenraTra
 
 		void TB_StrContent_KeyUp (object sender, KeyEventArgs e)
 		{
-			// Compares the number of characters, not the number of encoded bytes, and runs only
-			// when a key is released.
-			if ((sender as TextBox).Text.Length > 31)
+			// Compares the number of encoded bytes, which the 32-byte field holds with its
+			// terminator, and runs only when a key is released.
+			if (Encoding.UTF8.GetByteCount((sender as TextBox).Text) > 31)
 			{
 				(sender as TextBox).Foreground = Brushes.Red;
 			}
@@ -67,7 +67,7 @@ namespace ZenraTra
 		{
 			byte[] arr = Encoding.UTF8.GetBytes (this.TB_StrContent.Text);
 			// For "hi" this gives 2 bytes followed by 30 zeros; an encoding of 32 bytes or more
-			// gives 32 zero bytes.
+			// keeps the whole characters within its first 31 bytes, followed by a zero.
 			if (arr.Length < 32)
 			{
 				List<byte> a = new List<byte> ();
@@ -83,7 +83,11 @@ namespace ZenraTra
 			}
 			else
 			{
-				return new byte[32];
+				int cut = 31;
+				while ((arr[cut] & 0xC0) == 0x80) cut--;
+				byte[] bounded = new byte[32];
+				Array.Copy(arr, bounded, cut);
+				return bounded;
 			}
 		}
 

@@ -35,7 +35,7 @@ namespace ZenraTra
 			SSS [4] = Strings.P11_PROPERTY_ITEM_III_keyword;
 			SSS [5] = Strings.P11_PROPERTY_ITEM_H_keyword;
 			SSS [6] = Strings.P11_PROPERTY_ITEM_IV_keyword;
-			SSS [7] = Strings.P11_PROPERTY_ITEM_III_keyword;
+			SSS [7] = Strings.P11_PROPERTY_ITEM_V_keyword;
 
 			this.Expdr_PropertyEditor.Header = PropertyContent.PropertyName;
 			this.Expdr_PropertyEditor.Width = this.Width - 4;

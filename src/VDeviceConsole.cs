@@ -34,8 +34,9 @@ namespace ZenraTra
         private string inputstring = string.Empty;
         private string[] results = null;
         /// <summary>
-        /// Set by WaitForResponse and cleared by ProcessFilContent on the receiving thread. It is
-        /// volatile so the polling loop sees the change.
+        /// Set by WaitForResponse and cleared by ProcessFilContent on the receiving thread, or by
+        /// WaitForResponse when the wait times out. It is volatile so the polling loop sees the
+        /// change.
         /// </summary>
         private volatile bool waitfor = false;
         private string waitforWho = null;
@@ -92,7 +93,9 @@ namespace ZenraTra
         /// </summary>
         public void Close()
         {
-            // Detaches the keyboard handlers added by the constructor; either control may be null.
+            // Detaches the receive and keyboard handlers added by the constructor; either control
+            // may be null.
+            Connect.OnReceiveEvent -= FromInterface;
             if (textcombox != null)
             {
                 textcombox.KeyDown -= CmdEventHandlerHistory;
@@ -176,20 +179,20 @@ namespace ZenraTra
                     textbox.AppendText(Encoding.UTF8.GetString(data, 0, size));
                     int txtlength = textbox.Text.Length;
                     // Keeps the box bounded: past 5120 characters the oldest text is removed so
-                    // that 4096 remain, e.g. 6000 characters lose the first 1904. Cut also places
-                    // the removed text on the clipboard.
+                    // that 4096 remain, e.g. 6000 characters lose the first 1904. Replacing the
+                    // selection works on a read-only box too and leaves the clipboard alone.
                     if (txtlength > 5120)
                     {
                         int cutpos = txtlength - 4096;
                         textbox.Select(0, cutpos);
-                        textbox.Cut();
+                        textbox.SelectedText = string.Empty;
                     }
                     // scroll it automatically
                     if (textbox.SelectionLength == 0)
                     {
                         // Scrolling is skipped while the user has a selection, so reading or
-                        // copying earlier output is not disturbed. After a trim the cut leaves no
-                        // selection, so scrolling happens.
+                        // copying earlier output is not disturbed. After a trim the removal leaves
+                        // no selection, so scrolling happens.
                         textbox.ScrollToEnd();
                     }
                 }));
@@ -264,8 +267,10 @@ namespace ZenraTra
             // arrived before the call is not matched.
             int count = 0;
 
-            waitfor = true;
+            // The target is set before the flag, so the receiving thread never matches a null
+            // target.
             waitforWho = what;
+            waitfor = true;
 
             do
             {
@@ -280,12 +285,15 @@ namespace ZenraTra
                 count++;
             } while (count <= (int)(timeout / 10));
             //大概10ms一次，100次则是1000ms，也就是1秒
+            // waitfor being false means ProcessFilContent saw the expected ending within the time
+            // allowed. A wait that timed out is ended here too, before the target is cleared, so
+            // later data is not matched against a null target.
+            bool received = (waitfor == false);
+            waitfor = false;
             waitforWho = null;
             waitforResult = null;
 
-            // waitfor being false means ProcessFilContent saw the expected ending within the time
-            // allowed.
-            if (waitfor == false)
+            if (received)
             {
                 return true;
             }

@@ -1,8 +1,8 @@
 /*
  * Shows received text from the connection behind a VDeviceConsole in a second text box, one record
  * at a time, where a record ends with Texts.Terminator. Incoming chunks are decoded as UTF-8 and
- * collected in recContent until a terminator appears. The first record is then passed through the
- * filter and nfilter lists, and anything left is appended on the UI thread. Filter strings are
+ * collected in recContent until a terminator appears. Each complete record is then passed through
+ * the filter and nfilter lists, and anything left is appended on the UI thread. Filter strings are
  * matched in the form Texts.FilterOpen + item + Texts.FilterClose. With a null source no handler
  * is attached and no text box is kept, so nothing is ever shown.
  */
@@ -44,6 +44,11 @@ namespace ZenraTra
         /// Emphasis on the string before processing mosaic
         /// </summary>
         private string recContent = string.Empty;
+        /// <summary>
+        /// Keeps the first bytes of a UTF-8 character that a chunk cut off until the next chunk
+        /// completes it.
+        /// </summary>
+        private Decoder utf8 = Encoding.UTF8.GetDecoder();
 
         /// <summary>
         /// VUserLogtextViewer 构造函数
@@ -111,9 +116,11 @@ namespace ZenraTra
 
             if (textbox != null)
             {
-                // Each chunk is decoded on its own, so a multi-byte UTF-8 character split between
-                // chunks does not decode to that character.
-                recContent += System.Text.Encoding.UTF8.GetString(data, 0, size);
+                // The decoder carries a multi-byte UTF-8 character split between chunks over to
+                // the next chunk.
+                char[] chars = new char[utf8.GetCharCount(data, 0, size)];
+                utf8.GetChars(data, 0, size, chars, 0);
+                recContent += new string(chars);
 
                 // split by ";", means receive one ACE node at a time
                 if (recContent.Contains(Texts.Terminator()))
@@ -201,18 +208,18 @@ namespace ZenraTra
                         }));
                     }
 
-                    // The pieces after the first are joined back without their terminators. With T
-                    // as the terminator, receiving aTbTc shows a and keeps bc, which is joined
-                    // with later text into the next record.
+                    // The pieces after the first are joined back with their terminators, and the
+                    // complete records among them are shown by running this handler again on no
+                    // new data. With T as the terminator, receiving aTbTc shows a and b and keeps
+                    // c, which is joined with later text into the next record.
                     if (arrayRes != null)
                     {
                         if (arrayRes.Length >= 1)
                         {
-                            recContent = string.Empty;
-                            for (int i = 1; i < arrayRes.Length; i++)
-                            {
-                                recContent += arrayRes[i];
-                            }
+                            string ending = recContent.EndsWith(Texts.Terminator()) ? Texts.Terminator() : string.Empty;
+                            recContent = string.Join(Texts.Terminator(), arrayRes, 1, arrayRes.Length - 1) + ending;
+                            if (recContent.Contains(Texts.Terminator()))
+                                ReceiveFromInterfaceToView(data, 0);
                         }
                     }
                 }

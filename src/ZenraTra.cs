@@ -2,7 +2,7 @@
  * Runs a text command protocol with a connected device and exposes the device's settings as
  * objects. ECommandHandler turns each command into a brace-framed line with a hex payload and a
  * CRC, and sends it. It then polls two flags that its receive callback sets, until a matching
- * reply arrives or the tries run out. Start sends LIST, builds one Property per returned entry,
+ * reply arrives or the tries run out. Start sends LIST, builds one Property per well-formed entry,
  * and indexes the properties by name, by group prefix and by dependency-capability flag. Property
  * turns its reads and writes into GET and PUT commands on that shared handler, sends large data in
  * chunks, and runs file copies on a worker thread that drives a WPF progress bar.
@@ -155,6 +155,9 @@ namespace ZenraTra
                         tmp <<= 8;
                         tmp += response[i];
                     }
+                    // A signed value of one to three bytes is sign-extended, so {0xFF} gives -1.
+                    if ((PropertyType & PropertyTypes.ptSigned) == PropertyTypes.ptSigned && response.Length < 4)
+                        tmp = (tmp << (32 - 8 * response.Length)) >> (32 - 8 * response.Length);
                     return tmp;
                 }
             }
@@ -177,8 +180,7 @@ namespace ZenraTra
 
         /// <summary>
         /// Accepts only a buffer of exactly DataSize bytes; any other length shows a message box
-        /// and returns false. Once the length matches, it returns true whatever SendCommand
-        /// reports.
+        /// and returns false. Once the length matches, it returns what SendCommand reports.
         /// </summary>
         public Boolean SetRawData(byte[] data)
         {
@@ -186,20 +188,20 @@ namespace ZenraTra
             {
                 BtResponse resp = new BtResponse();
                 // Long strings send only the bytes up to the first zero, plus a terminator. For
-                // example, "hi\0\0..." goes out as 68 69 00. When the first byte is already zero,
-                // zIndex is bumped to 1 and the two bytes data[0] and 0 are sent.
+                // example, "hi\0\0..." goes out as 68 69 00, and a buffer without a zero goes out
+                // whole with a terminator after it. When the first byte is already zero, zIndex is
+                // bumped to 1 and the two bytes data[0] and 0 are sent.
                 if ((PropertyType & PropertyTypes.ptLongString) == PropertyTypes.ptLongString)
                 {
                     int zIndex = Array.IndexOf<byte>(data, 0);
+                    if (zIndex < 0) zIndex = data.Length;
                     if (zIndex == 0) zIndex = 1;
                     byte[] subData = new byte[zIndex+1];
                     Array.Copy(data, subData, zIndex);
                     subData[zIndex] = 0;
-                    commandHandler.SendCommand("PUT .." + PropertyName, subData, 2000, 4, out resp);
-                    return true; 
+                    return commandHandler.SendCommand("PUT .." + PropertyName, subData, 2000, 4, out resp);
                 }
-                commandHandler.SendCommand("PUT .." + PropertyName, data, 2000, 4, out resp);
-                return true;
+                return commandHandler.SendCommand("PUT .." + PropertyName, data, 2000, 4, out resp);
 
             }
             MessageBox.Show("Setting Raw Data Error");
@@ -264,9 +266,14 @@ namespace ZenraTra
             }
             else
             {
-                // Short strings are one raw read, decoded up to the first zero byte.
+                // Short strings are one raw read, decoded up to the first zero byte, or whole when
+                // there is none; a failed read leaves the text empty.
                 var response = GetRawData();
-                tmp = Encoding.UTF8.GetString(response, 0, Array.IndexOf<byte>(response, 0));
+                if (response != null)
+                {
+                    var end = Array.IndexOf<byte>(response, 0);
+                    tmp = Encoding.UTF8.GetString(response, 0, end < 0 ? response.Length : end);
+                }
             }
             return tmp;
         }
@@ -435,8 +442,9 @@ namespace ZenraTra
 
             while (index < size)
             {
+                // A block never reaches past size, so a larger file is not written beyond DataSize.
                 byte[] data = new byte[128];
-                int len = destStream.Read(data, 0, 128);
+                int len = destStream.Read(data, 0, Math.Min(128, size - index));
                 if (len == 0) break;  // EOF
 
                 List<byte> toSend = new List<byte>();
@@ -474,8 +482,10 @@ namespace ZenraTra
                             break;
                         }
 
-                        // adjust the index to the (actualy) writen count
+                        // adjust the index to the (actualy) writen count, and read on from there,
+                        // so bytes the device did not take are sent again in the next block
                         index += cnt;
+                        destStream.Position = index;
 
                         // update the progress bar
                         if (this.progress != null)
@@ -792,7 +802,8 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// The LIST reply payload is text split on CR, comma and LF, one Property per piece. Group
+        /// The LIST reply payload is text split on CR, comma and LF, one Property per piece that
+        /// parses; a piece that does not split into name, type and size is dropped. Group
         /// names are the part before the slash of names that have exactly one slash:
         /// "settings/path" adds "settings", while "a/b/c" adds nothing. It succeeds only when at
         /// least one group and one property exist.
@@ -812,7 +823,7 @@ namespace ZenraTra
                     allProp.Add(new Property(part, this));
                 }
 
-                this.AllProperty = allProp.ToArray();
+                this.AllProperty = allProp.Where(p => p.PropertyName != null).ToArray();
 
                 foreach (var prop in this.AllProperty)
                 {
@@ -1138,7 +1149,7 @@ namespace ZenraTra
                     return null;
             }
 
-            if (SendCommand("GET ." + propertyName, null, timeout, tryCount, out resp))
+            if (SendCommand("GET .." + propertyName, null, timeout, tryCount, out resp))
             {
                 return resp.UserParams;
             }
@@ -1154,7 +1165,7 @@ namespace ZenraTra
 
             if (this.PropDictionary.ContainsKey(propertyName))
             {
-                if (this.SendCommand("PUT ." + propertyName, data, 2000, 4))
+                if (this.SendCommand("PUT .." + propertyName, data, 2000, 4))
                 {
                     return true;
                 }
@@ -1350,20 +1361,22 @@ namespace ZenraTra
         /// <summary>
         /// Uses the second layout's line_edit and line_read properties: it selects "family/key" and
         /// then writes the value. The &amp;&amp; skips the value write when the selection fails.
+        /// Without that layout it returns false.
         /// </summary>
         public Boolean SetStringData(string data)
         {
-            return this.familyList_editing_line.SetStringData(this.family + "/" + this.key) &&
+            return this.familyList_editing_line != null &&
+                this.familyList_editing_line.SetStringData(this.family + "/" + this.key) &&
                 this.familyList_line_read.SetStringData(data);
         }
 
         /// <summary>
         /// Selects "family/key" through line_edit and reads the result from line_read; a failed
-        /// selection gives an empty string.
+        /// selection, or the first layout, gives an empty string.
         /// </summary>
         public string GetStringData()
         {
-            if (this.familyList_editing_line.SetStringData(this.family + "/" + this.key))
+            if (this.familyList_editing_line != null && this.familyList_editing_line.SetStringData(this.family + "/" + this.key))
             {
                 return this.familyList_line_read.GetStringData();
             }
