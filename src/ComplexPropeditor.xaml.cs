@@ -1,9 +1,9 @@
 /*
  * Lets the user browse the properties of an ECommandHandler, read one from the device and write it
- * back. Property names are split on Texts.Symbol1, and the first part becomes a category. Choosing
- * a category lists the properties whose names have exactly two parts. Selecting a property reads
- * its raw bytes and fills the right-hand list with editors chosen from its type flags, one per
- * element for integer arrays. Set asks each editor for its bytes in list order, joins them and
+ * back. Property names are split on Texts.PathSeparator, and the first part becomes a category.
+ * Choosing a category lists the properties whose names have exactly two parts. Selecting a property
+ * reads its raw bytes and fills the right-hand list with editors chosen from its type flags, one
+ * per element for integer arrays. Set asks each editor for its bytes in list order, joins them and
  * writes the result back, and the editors convert between raw little-endian or zero-terminated
  * bytes and editable text.
  */
@@ -30,9 +30,9 @@ namespace ZenraTra
         /// </summary>
         private ECommandHandler commander = null;
         /// <summary>
-        /// Categories are collected once here, from the first Symbol1 piece of each name, without
-        /// duplicates. Unlike the click handlers, this needs a non-null handler, and a name made
-        /// only of separators gives no pieces, so res[0] throws.
+        /// Categories are collected once here, from the first PathSeparator piece of each name,
+        /// without duplicates. Unlike the click handlers, this needs a non-null handler, and a name
+        /// made only of separators gives no pieces, so res[0] throws.
         /// </summary>
         public ComplexPropeditor(ECommandHandler cmh)
         {
@@ -42,7 +42,7 @@ namespace ZenraTra
             categories.Items.Clear();
             foreach (Property item in commander.AllProperty)
             {
-                string[] res = item.PropertyName.Split(new string[] { Texts.Symbol1() }, StringSplitOptions.RemoveEmptyEntries);
+                string[] res = item.PropertyName.Split(new string[] { Texts.PathSeparator() }, StringSplitOptions.RemoveEmptyEntries);
 
                 if (!categories.Items.Contains(res[0]))
                 {
@@ -129,7 +129,7 @@ namespace ZenraTra
                                         tmp[j] = RawStruct[j + i];
                                     }
 
-                                    group.Items.Add(new PropertyEditorInt(tmp, pi.PropertyContent.PropertyName + Texts.IndexOpen() + (i / pi.PropertyContent.DataItemSize).ToString() + Texts.Symbol2()));
+                                    group.Items.Add(new PropertyEditorInt(tmp, pi.PropertyContent.PropertyName + Texts.IndexOpen() + (i / pi.PropertyContent.DataItemSize).ToString() + Texts.CloseBracket()));
                                     i += pi.PropertyContent.DataItemSize;
                                 }
                             }
@@ -207,7 +207,7 @@ namespace ZenraTra
                 {
                     foreach (Property item in commander.AllProperty)
                     {
-                        string[] res = item.PropertyName.Split(new string[] { Texts.Symbol1() }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] res = item.PropertyName.Split(new string[] { Texts.PathSeparator() }, StringSplitOptions.RemoveEmptyEntries);
 
                         // Names are split the same way as in the constructor, but only two-part
                         // names are listed here. A category built from a longer name can therefore

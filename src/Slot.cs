@@ -318,7 +318,7 @@ namespace ZenraTra
         /// <summary>
         /// Name of the asigned connection interface
         /// </summary>
-        public override string Name { get { return Texts.SlotName() + SlotChannelId.ToString() + Texts.Symbol2(); } }
+        public override string Name { get { return Texts.SlotName() + SlotChannelId.ToString() + Texts.CloseBracket(); } }
 
     }
 }

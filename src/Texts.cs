@@ -33,12 +33,12 @@ namespace ZenraTra
         /// <summary>
         /// Path separator of property names
         /// </summary>
-        public static string Symbol1() { return "/"; }
+        public static string PathSeparator() { return "/"; }
 
         /// <summary>
         /// Closing bracket of slot names, array indexes and log tags
         /// </summary>
-        public static string Symbol2() { return "]"; }
+        public static string CloseBracket() { return "]"; }
 
         /// <summary>
         /// Opening bracket of array indexes, as in name[0]

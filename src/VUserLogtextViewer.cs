@@ -141,17 +141,18 @@ namespace ZenraTra
                             tempStore = string.Empty;
 
                             // With filters set, a record is shown only if it contains a bracketed
-                            // filter item, and then everything up to the first Texts.Symbol2 is
-                            // removed. A record P<s>Q<s>R, with <s> being Symbol2, shows as QR
-                            // plus the terminator. A record with no matching item, or with no
-                            // Symbol2, shows nothing. With no filters the whole record is kept.
+                            // filter item, and then everything up to the first Texts.CloseBracket
+                            // is removed. A record P<s>Q<s>R, with <s> being CloseBracket, shows as
+                            // QR plus the terminator. A record with no matching item, or with no
+                            // CloseBracket, shows nothing. With no filters the whole record is
+                            // kept.
                             if (filter.Count > 0)
                             {
                                 foreach (string item in filter)
                                 {
                                     if (arrayRes[0].Contains(Texts.FilterOpen() + item + Texts.FilterClose()))
                                     {
-                                        string[] tempArrayRes = arrayRes[0].Split(new string[] { Texts.Symbol2() }, StringSplitOptions.RemoveEmptyEntries);
+                                        string[] tempArrayRes = arrayRes[0].Split(new string[] { Texts.CloseBracket() }, StringSplitOptions.RemoveEmptyEntries);
                                         if (tempArrayRes.Length < 2)
                                             break;
                                         for (int i = 1; i < tempArrayRes.Length; i++)
@@ -165,11 +166,11 @@ namespace ZenraTra
 
                             // nfilter entries hide a record: if the kept text contains a bracketed
                             // nfilter item, it is dropped. Whenever any nfilter entry exists,
-                            // records without a Texts.Symbol2 are dropped too. This runs after the
-                            // filter step, so it can remove what that step kept.
+                            // records without a Texts.CloseBracket are dropped too. This runs after
+                            // the filter step, so it can remove what that step kept.
                             if (nfilter.Count > 0)      //必须满足的条件比不满足的条件“优先级”高
                             {
-                                string[] tempArrayRes = arrayRes[0].Split(new string[] { Texts.Symbol2() }, StringSplitOptions.RemoveEmptyEntries);
+                                string[] tempArrayRes = arrayRes[0].Split(new string[] { Texts.CloseBracket() }, StringSplitOptions.RemoveEmptyEntries);
                                 if (tempArrayRes.Length >= 2)     //要求具有"MODULE.COMMAND"的才进行这样的处理（比如不能有这样的 "I like 001"）
                                 {
                                     foreach (string item in nfilter)
