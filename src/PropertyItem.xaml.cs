@@ -27,31 +27,31 @@ namespace ZenraTra
 
 			this.InitializeComponent ();
 			// Entries past index 7 keep their placeholder number labels.
-			string[] SSS = { "1 ", "2 ", "3 ", "4 ", "5 ", "6 ", "7 ", "8 ", "9 ", "10", "11", "12", "13", "14", "15", "16", "17", "18", "19", "20", "21", "22", "23", "24", "25", "26", "27","28","29","30","31","32" };
-			SSS [0] = Strings.P11_PROPERTY_ITEM_I_keyword;
-			SSS [1] = Strings.P11_PROPERTY_ITEM_M_keyword;
-			SSS [2] = Strings.P11_PROPERTY_ITEM_II_keyword;
-			SSS [3] = Strings.P11_PROPERTY_ITEM_N_keyword;
-			SSS [4] = Strings.P11_PROPERTY_ITEM_III_keyword;
-			SSS [5] = Strings.P11_PROPERTY_ITEM_H_keyword;
-			SSS [6] = Strings.P11_PROPERTY_ITEM_IV_keyword;
-			SSS [7] = Strings.P11_PROPERTY_ITEM_V_keyword;
+			string[] flagLabels = { "1 ", "2 ", "3 ", "4 ", "5 ", "6 ", "7 ", "8 ", "9 ", "10", "11", "12", "13", "14", "15", "16", "17", "18", "19", "20", "21", "22", "23", "24", "25", "26", "27","28","29","30","31","32" };
+			flagLabels [0] = Strings.PropertyItem_ReadOnly;
+			flagLabels [1] = Strings.PropertyItem_DependencyCapability;
+			flagLabels [2] = Strings.PropertyItem_DependencyName;
+			flagLabels [3] = Strings.PropertyItem_Int;
+			flagLabels [4] = Strings.PropertyItem_Signed;
+			flagLabels [5] = Strings.PropertyItem_Array;
+			flagLabels [6] = Strings.PropertyItem_LargeArray;
+			flagLabels [7] = Strings.PropertyItem_String;
 
 			this.Expdr_PropertyEditor.Header = PropertyContent.PropertyName;
 			this.Expdr_PropertyEditor.Width = this.Width - 4;
 
 			int num = 0;
-			// For type 5 (binary 101), bits 0 and 2 are set, which gives badges SSS[0] and SSS[2]
-			// in columns 0 and 1, because num counts only the set bits.
+			// For type 5 (binary 101), bits 0 and 2 are set, which gives badges flagLabels[0] and
+			// flagLabels[2] in columns 0 and 1, because num counts only the set bits.
 			for (int i = 0; i < 16; i++)
 			{
-				if(( (int)Convert.ToUInt32(PropertyContent.PropertyType)>>i & 0x1) == 0x01)
+				if(((uint)PropertyContent.PropertyType >> i & 0x1) == 0x01)
 				{
 					ColumnDefinition col1 = new ColumnDefinition ();
 					col1.Width = new GridLength (30);
 
 					TextBlock tb = new TextBlock();
-					tb.Text = SSS[i];
+					tb.Text = flagLabels[i];
 					tb.TextAlignment = TextAlignment.Center;
 					tb.Foreground = Brushes.Red;
 					tb.Background = Brushes.Gold;
@@ -61,7 +61,7 @@ namespace ZenraTra
 					tb.FontSize = 12;
 					tb.FontStyle = FontStyles.Normal;
 					tb.FontWeight = FontWeights.UltraBold;
-					tb.FontFamily = new System.Windows.Media.FontFamily(Strings.P11_PROPERTY_ITEM_Adventure);
+					tb.FontFamily = new System.Windows.Media.FontFamily(Strings.PropertyItem_BadgeFont);
 
 					Grd_props.ColumnDefinitions.Add (col1);
 					Grd_props.Children.Add (tb);
