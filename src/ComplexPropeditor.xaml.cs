@@ -456,12 +456,12 @@ namespace ZenraTra
         /// </summary>
         /// <param name="val">Pass in the bytes type</param>
         /// <param name="nam">Current attributes of the name</param>
-        /// <param name="t">DepNames list</param>
-        public PropertyEditorDN(byte[] val, string nam, string[] t)
+        /// <param name="depNames">DepNames list</param>
+        public PropertyEditorDN(byte[] val, string nam, string[] depNames)
         {
             InitializeComponent();
 
-            List<byte> Rwb = new List<byte>();
+            List<byte> textBytes = new List<byte>();
 
             // The text stops at the first zero byte, and with no zero byte all bytes are used.
             foreach (byte b in val)
@@ -469,21 +469,21 @@ namespace ZenraTra
                 if (b == 0)
                     break;
 
-                Rwb.Add(b);
+                textBytes.Add(b);
             }
 
             // The dependency names become the choices, but the box is editable, so any text can be
             // entered.
-            foreach (var t1 in t)
+            foreach (var depName in depNames)
             {
-                Dropdown.Items.Add(t1);
+                Dropdown.Items.Add(depName);
             }
 
             group.Header = nam;
 
-            if (Rwb.Count > 0)
+            if (textBytes.Count > 0)
             {
-                Dropdown.Text = System.Text.Encoding.UTF8.GetString(Rwb.ToArray<byte>());
+                Dropdown.Text = System.Text.Encoding.UTF8.GetString(textBytes.ToArray<byte>());
             }
             else
             {

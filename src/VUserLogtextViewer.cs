@@ -39,7 +39,7 @@ namespace ZenraTra
         /// <summary>
         /// This directive level, and CMD has nothing to do, which requires production + feature code layer processing, as a permission.
         /// </summary>
-        private int command = 0;
+        private int level = 0;
         /// <summary>
         /// Emphasis on the string before processing mosaic
         /// </summary>
@@ -65,7 +65,7 @@ namespace ZenraTra
             {
                 connect.Connect.OnReceiveEvent += ReceiveFromInterfaceToView;
                 textbox = textb;
-                command = level;
+                this.level = level;
             }
             recContent = string.Empty;
             filter = new List<string>();

@@ -632,13 +632,13 @@ namespace ZenraTra
         /// When non-empty, inserted after the command prefix in every outgoing frame, followed by a
         /// comma.
         /// </summary>
-        private string recieverID;
+        private string receiverID;
         private IConnection conn;
         /// <summary>
         /// Set to 1 by ReceiveMessage, written with VolatileWrite, when a complete frame of more
         /// than 3 bytes has arrived; SendCommand reads it with VolatileRead.
         /// </summary>
-        private byte recPackerCompleted;
+        private byte recPacketCompleted;
         /// <summary>
         /// Set to 1 by ReceiveMessage when a closing brace ends a frame of 3 bytes or fewer.
         /// </summary>
@@ -773,8 +773,8 @@ namespace ZenraTra
         public ECommandHandler(IConnection conn, string id, string target)
         {
             this.ID = id;
-            if (target == null) this.recieverID = string.Empty;
-            else this.recieverID = target;
+            if (target == null) this.receiverID = string.Empty;
+            else this.receiverID = target;
             this.recsize = 0;
             this.inputMsg = new byte[1024 * 16];
 
@@ -856,7 +856,7 @@ namespace ZenraTra
         private bool ParseMessage(byte[] buff, int size, ref BtResponse response)
         {
             var encoder = System.Text.Encoding.UTF8;
-            recPackerCompleted = 0;
+            recPacketCompleted = 0;
             errorReceived = 0;
             try
             {
@@ -941,7 +941,7 @@ namespace ZenraTra
                 ReportError(err.Message);
                 return false;
             }
-            if (recPackerCompleted != 1)
+            if (recPacketCompleted != 1)
             {
                 return false;
             }
@@ -983,7 +983,7 @@ namespace ZenraTra
                     // the buffer.
                     inputMsg[this.recsize] = 0;	// message end for checking -> is it longer than 4 byte?
                     if(this.recsize>3)
-                        Thread.VolatileWrite(ref this.recPackerCompleted, (byte)1);
+                        Thread.VolatileWrite(ref this.recPacketCompleted, (byte)1);
                     else
                     {
                         ReportError("msg error");
@@ -1012,9 +1012,9 @@ namespace ZenraTra
             var tmsg = new String('{', 1);	// return message
 
             tmsg += "GET ";
-            if (this.recieverID.Length > 0)
+            if (this.receiverID.Length > 0)
             {
-                tmsg += this.recieverID;
+                tmsg += this.receiverID;
                 tmsg += ",";
             }
             tmsg += command;
@@ -1046,14 +1046,14 @@ namespace ZenraTra
         /// ..volume,00000080" expects code "GET ..volume". An "ER" reply shows its payload and ends
         /// the retries, and any other code starts the next try.
         /// </summary>
-        public bool SendCommand(string commnd, byte[] userParams, int tout, int tcnt, out BtResponse resp)
+        public bool SendCommand(string command, byte[] userParams, int tout, int tcnt, out BtResponse resp)
         {
             bool success = false;
             lock (sync_send)
             {
-                var send = GenMessage(commnd, userParams);
+                var send = GenMessage(command, userParams);
 
-                var reqParts = commnd.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+                var reqParts = command.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
 
                 resp = new BtResponse();
 
@@ -1062,7 +1062,7 @@ namespace ZenraTra
                     if (success) break;
                     // The flags are cleared before sending, so a completion left over from an
                     // earlier frame is not taken as this reply.
-                    recPackerCompleted = 0;
+                    recPacketCompleted = 0;
                     errorReceived = 0;
                     resp.Renew();
                     conn.Send(send);
@@ -1074,7 +1074,7 @@ namespace ZenraTra
                             MessageBox.Show("Invalid message");
                             break;
                         }
-                        if (Thread.VolatileRead(ref recPackerCompleted) == 1)
+                        if (Thread.VolatileRead(ref recPacketCompleted) == 1)
                         {
                             break;
                         }
@@ -1082,7 +1082,7 @@ namespace ZenraTra
                     }
                     // Checked again after the wait, because a reply can land between the last poll
                     // and the end of the loop.
-                    if (Thread.VolatileRead(ref recPackerCompleted) == 1)
+                    if (Thread.VolatileRead(ref recPacketCompleted) == 1)
                     {
                         this.ParseMessage(this.inputMsg, this.recsize, ref resp);
                         if (resp.RespCode == reqParts[0])
@@ -1094,7 +1094,7 @@ namespace ZenraTra
                         else if (resp.RespCode == "ER")
                         {
                             ReportError("ERROR CODE: " + Encoding.UTF8.GetString(resp.UserParams));
-                            MessageBox.Show("ERROR: " + commnd + Encoding.UTF8.GetString(resp.UserParams));
+                            MessageBox.Show("ERROR: " + command + Encoding.UTF8.GetString(resp.UserParams));
                             break;
                         }
                     }
@@ -1104,7 +1104,7 @@ namespace ZenraTra
             // Reported outside the lock, after all tries are spent or an error reply ended them.
             if (!success)
             {
-                this.ReportError("No respond to " + commnd + " back");
+                this.ReportError("No respond to " + command + " back");
             }
             return success;
         }
@@ -1208,7 +1208,7 @@ namespace ZenraTra
     /// </summary>
     public class UserSettingPropItem : IProperty
     {
-        #region public fileds
+        #region public fields
 
         public Int32 accesLevel;
         public string family;
@@ -1340,7 +1340,7 @@ namespace ZenraTra
 
         #endregion
 
-        #region IProperty Inteface implementations
+        #region IProperty Interface implementations
 
         public Object GetIntData()
         {
