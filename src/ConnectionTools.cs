@@ -24,7 +24,6 @@ namespace ZenraTra
         /// <returns>CRC16 result of ushort type</returns>
         public static UInt16 CRC16(byte[] data, UInt16 startcrc)
         {
-            Encoding enc = Encoding.UTF8;
             UInt16 crc = startcrc;
 
             foreach (byte b in data)
@@ -60,7 +59,6 @@ namespace ZenraTra
         /// <returns>CRC16 result of ushort type</returns>
         public static UInt16 CRC16(byte[] data, int len, UInt16 startcrc)
         {
-            Encoding enc = Encoding.UTF8;
             UInt16 crc = startcrc;
 
             // Only the first len bytes are used, and a len larger than the array throws
@@ -91,9 +89,7 @@ namespace ZenraTra
         /// <returns>CRC16 result of ushort type</returns>
         public static UInt16 CRC16(string data, UInt16 startcrc)
         {
-            Encoding enc = Encoding.UTF8;
-            Byte[] msgtemp = enc.GetBytes(data);
-            return CRC16(msgtemp, startcrc);
+            return CRC16(Encoding.UTF8.GetBytes(data), startcrc);
         }
 
         /// <summary>

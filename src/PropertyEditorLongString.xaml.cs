@@ -80,7 +80,7 @@ namespace ZenraTra
 
 				while (a.Count < 512)
 				{
-					a.Add ((byte)0);
+					a.Add (0);
 				}
 
 				return a.ToArray ();

@@ -76,7 +76,7 @@ namespace ZenraTra
 
 				while (a.Count < 32)
 				{
-					a.Add ((byte)0);
+					a.Add (0);
 				}
 
 				return a.ToArray ();

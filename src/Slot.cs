@@ -276,8 +276,7 @@ namespace ZenraTra
             // UTF-8 character can straddle two packets.
             lock (lockslot)
             {
-                Encoding enc = Encoding.UTF8;
-                Send(enc.GetBytes(msg));
+                Send(Encoding.UTF8.GetBytes(msg));
             }
         }
 

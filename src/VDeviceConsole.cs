@@ -283,7 +283,7 @@ namespace ZenraTra
                 // processed until the wait ends.
                 System.Threading.Thread.Sleep(10);
                 count++;
-            } while (count <= (int)(timeout / 10));
+            } while (count <= timeout / 10);
             //大概10ms一次，100次则是1000ms，也就是1秒
             // waitfor being false means ProcessFilContent saw the expected ending within the time
             // allowed. A wait that timed out is ended here too, before the target is cleared, so

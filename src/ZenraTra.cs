@@ -122,7 +122,7 @@ namespace ZenraTra
             {
                 rawdata[j] = bytes[j];
             }
-            rawdata[rawdata.Length - 1] = (Byte)0;
+            rawdata[rawdata.Length - 1] = 0;
             BtResponse resp = new BtResponse();
             if (commandHandler.SendCommand("PUT ..\\LargeProperties\\" + PropertyName, rawdata, 2000,4,out resp))
             {
@@ -983,11 +983,11 @@ namespace ZenraTra
                     // the buffer.
                     inputMsg[this.recsize] = 0;	// message end for checking -> is it longer than 4 byte?
                     if(this.recsize>3)
-                        Thread.VolatileWrite(ref this.recPacketCompleted, (byte)1);
+                        Thread.VolatileWrite(ref this.recPacketCompleted, 1);
                     else
                     {
                         ReportError("msg error");
-                        Thread.VolatileWrite(ref this.errorReceived, (byte)1);
+                        Thread.VolatileWrite(ref this.errorReceived, 1);
                     }
                     return;
                 }
@@ -999,8 +999,7 @@ namespace ZenraTra
         /// </summary>
         private string GenResponse(int p)
         {
-            var tResponse = string.Empty;
-            return tResponse;
+            return string.Empty;
         }
         /// <summary>
         /// Traced for command "LIST .." with no receiver and no data, the frame is "{GET LIST
@@ -1009,7 +1008,7 @@ namespace ZenraTra
         /// </summary>
         private string GenMessage(string command, byte[] rawdata)
         {
-            var tmsg = new String('{', 1);	// return message
+            var tmsg = "{";	// return message
 
             tmsg += "GET ";
             if (this.receiverID.Length > 0)
