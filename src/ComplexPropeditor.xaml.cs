@@ -26,7 +26,7 @@ namespace ZenraTra
     public partial class ComplexPropeditor : UserControl
     {
         /// <summary>
-        /// Connector
+        /// The command handler whose properties are shown
         /// </summary>
         private ECommandHandler commander = null;
         /// <summary>
@@ -52,7 +52,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// User chooses the parameters
+        /// The user selects a property
         /// </summary>
         /// <param name="sender">Object sender.</param>
         /// <param name="e">Selection changed event</param>
@@ -145,7 +145,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// For all the data queried a request
+        /// Lists all properties
         /// </summary>
         /// <param name="sender">Object sender.</param>
         /// <param name="e">Routed event</param>
@@ -163,7 +163,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// For the set of attributes request
+        /// Writes the editors' bytes to the selected property
         /// </summary>
         /// <param name="sender">Object sender.</param>
         /// <param name="e">Routed event</param>
@@ -189,7 +189,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// Short catalog selection changed
+        /// The user selects a category
         /// </summary>
         /// <param name="sender">Object sender.</param>
         /// <param name="e">Selection changed event</param>
@@ -212,7 +212,7 @@ namespace ZenraTra
                         // Names are split the same way as in the constructor, but only two-part
                         // names are listed here. A category built from a longer name can therefore
                         // list none of that name's properties.
-                        if (res.Length == 2)      // Filter ignore useful information on MODULE.COMMAND
+                        if (res.Length == 2)
                         {
                             if ((res[0].Equals(li)))
                             {
@@ -227,46 +227,46 @@ namespace ZenraTra
     }
 
     /// <summary>
-    /// Register the type of list item
+    /// List item for one property
     /// </summary>
     public partial class PropertyItem
     {
         /// <summary>
-        /// The attributes of the corresponding register commander
+        /// The property that the item shows
         /// </summary>
         public Property PropertyContent { get; set; }
     }
 
     /// <summary>
-    /// For a variety of attributes of editing "user interface" interface
+    /// An editor of one property value
     /// </summary>
     public interface IPropertyEditor
     {
         /// <summary>
-        /// Return the current value of byte type
+        /// Returns the current value as bytes
         /// </summary>
         /// <returns></returns>
         byte[] GetByteArray();
 
         /// <summary>
-        /// Return the current value of string type
+        /// Returns the current value as text
         /// </summary>
         /// <returns></returns>
         string GetString();
     }
 
     /// <summary>
-    /// int type editor object
+    /// Integer editor in decimal, hex and binary
     /// </summary>
     public partial class PropertyEditorInt : UserControl, IPropertyEditor
     {
         /// <summary>
-        /// The value of value
+        /// The edited value
         /// </summary>
         public UInt32 Val;
 
         /// <summary>
-        /// Propertys length
+        /// Byte length of the value
         /// </summary>
         private int length;
 
@@ -313,7 +313,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// Show the content of Val after a bit
+        /// Shows Val in the binary box
         /// </summary>
         private void refresh()
         {
@@ -327,7 +327,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// About decimal editing text box content to handle KeyUp event
+        /// Takes the value typed in the decimal box
         /// </summary>
         /// <param name="sender">Object sender</param>
         /// <param name="e">KeyEventArgs event</param>
@@ -355,7 +355,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// About hexadecimal editing text box content to handle KeyUp event
+        /// Takes the value typed in the hex box
         /// </summary>
         /// <param name="sender">Object sender</param>
         /// <param name="e">KeyEventArgs event</param>
@@ -382,7 +382,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// About binary editing text box content to handle KeyUp event
+        /// Takes the value typed in the binary box
         /// </summary>
         /// <param name="sender">Object sender</param>
         /// <param name="e">KeyEventArgs event</param>
@@ -428,7 +428,7 @@ namespace ZenraTra
         /// Writes Val back little-endian into exactly length bytes, the reverse of the constructor,
         /// so Val 0x1234 with length 2 gives {0x34, 0x12}.
         /// </summary>
-        byte[] IPropertyEditor.GetByteArray()     // Existing display, 16, 10, 2 in the base type data back to console
+        byte[] IPropertyEditor.GetByteArray()
         {
             byte[] result = new byte[length];
             for (int i = 0; i < length; i++)
@@ -447,15 +447,15 @@ namespace ZenraTra
     }
 
     /// <summary>
-    /// The type of medium representation for the dropdown combo
+    /// Dependency name editor: a combo box of the dependency names
     /// </summary>
     public partial class PropertyEditorDN : UserControl, IPropertyEditor
     {
         /// <summary>
         /// PropertyEditorDN constructor
         /// </summary>
-        /// <param name="val">Pass in the bytes type</param>
-        /// <param name="nam">Current attributes of the name</param>
+        /// <param name="val">The value as read, zero-terminated text</param>
+        /// <param name="nam">Property name</param>
         /// <param name="depNames">DepNames list</param>
         public PropertyEditorDN(byte[] val, string nam, string[] depNames)
         {
@@ -532,7 +532,7 @@ namespace ZenraTra
     public partial class PropertyEditorLongString : UserControl, IPropertyEditor
     {
         /// <summary>
-        /// Button click event
+        /// Edit button: toggles the text box between editable and read-only
         /// </summary>
         /// <param name="sender">Object sender</param>
         /// <param name="e">RoutedEventArgs event</param>

@@ -30,7 +30,7 @@ namespace ZenraTra
         private ushort SlotChannelId = 0;
 
         /// <summary>
-        /// Slot function inherits from an IConnection instance
+        /// The shared link that carries this slot's packets
         /// </summary>
         private IConnection connection = null;
 
@@ -45,12 +45,12 @@ namespace ZenraTra
         private byte CmdIndex = 0;
 
         /// <summary>
-        /// Recvive buffer
+        /// Receive window of one packet
         /// </summary>
         private byte[] slBuffer = new byte[24];
 
         /// <summary>
-        /// Slot PollingFomConn event handle
+        /// Handler that feeds the shared link's bytes into Polling
         /// </summary>
         private EventDefinitions.OnReceive SlotPollingEvent = null;
 
@@ -58,7 +58,7 @@ namespace ZenraTra
         /// Default construct of the Slot
         /// </summary>
         /// <param name="Id">Slot Id</param>
-        /// <param name="conn">IConnection instance that derivers from CConnection</param>
+        /// <param name="conn">The shared link</param>
         public Slot(UInt16 Id, IConnection conn)
         {
             SlotChannelId = Id;
@@ -77,7 +77,7 @@ namespace ZenraTra
         /// Construct method of the Slot
         /// </summary>
         /// <param name="Id">Slot Id</param>
-        /// <param name="conn">IConnection instance that derivers from CConnection</param>
+        /// <param name="conn">The shared link</param>
         /// <param name="spy">Spy textbox instance</param>
         public Slot(UInt16 Id, IConnection conn, TextBox spy)
         {
@@ -93,7 +93,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// Recieve message from Slot connection 
+        /// Receives one byte from the shared link
         /// </summary>
         /// <param name="readbyte">One byte data from receive buffer</param>
         /// <returns></returns>         
@@ -109,10 +109,11 @@ namespace ZenraTra
 
             slBuffer[23] = readbyte;
 
-            // Packet check because the interface is USB two sent for one's
+            // Header check: the two markers, this channel's id and a length that fits the data
+            // area; the command index is not checked.
             if ((slBuffer[0] == 0xF0) && (slBuffer[1] == 0xFE) &&
                  (slBuffer[4] == (byte)(SlotChannelId & 0xFF)) &&
-                 (slBuffer[3] <= 16) && (slBuffer[5] == (byte)((SlotChannelId >> 8) & 0xFF)))  //CmdIndex addr not timecheck!!
+                 (slBuffer[3] <= 16) && (slBuffer[5] == (byte)((SlotChannelId >> 8) & 0xFF)))
             {
                 // Every window that passes the header test is echoed, including windows whose
                 // checksum then fails below.
@@ -162,10 +163,10 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// Polling the recvive buffer content
+        /// Feeds received bytes into the window one at a time
         /// </summary>
-        /// <param name="readbyte">one byte from receiveBuffer</param>
-        /// <param name="len"></param>
+        /// <param name="readbyte">Bytes received on the shared link</param>
+        /// <param name="len">Count of valid bytes</param>
         private void Polling(byte[] readbyte, int len)
         {
             // While nothing is subscribed to the slot's event, incoming bytes are not fed into the
@@ -178,7 +179,7 @@ namespace ZenraTra
                     // packets, and a packet split across chunks is still found because the window
                     // persists between calls.
                     byte[] recv = Polling(readbyte[i]);
-                    // Calling packet receive incident buffer
+                    // Raise the packet's data on the slot's own event
                     if (recv != null)
                         this.OnReceiveEvent(recv, recv.Length);
                 }
@@ -205,7 +206,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// The property has been connected
+        /// Whether the shared link is open
         /// </summary>
         public override bool IsOpen
         {
@@ -220,7 +221,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// Byte of the send message
+        /// Sends bytes on this channel
         /// </summary>
         /// <param name="msg"></param>
         public override void Send(byte[] msg)
@@ -231,13 +232,13 @@ namespace ZenraTra
             lock (lockslot)
             {
                 UInt16 crc = 0;
-                // In order not to use too large array extra allocation here his only 16 bytes to send data
+                // One 16-byte data area, reused for every packet
                 byte[] writebuffer = new byte[16];
                 // A 40-byte message gives three packets with lengths 16, 16 and 8, and the last
                 // one carries 8 zero bytes of padding. An empty message sends nothing.
                 for (int i = 0; i < msg.Length; i += 16)
                 {
-                    // less than 16 words on the direct copy, more than 16 words on the partition transfer
+                    // At most 16 bytes go into each packet
                     int count = ((msg.Length - i) >= 16) ? 16 : msg.Length - i;
                     // newcommand writes the header, and the CRC starts from it with initial value
                     // 0, so it first covers packet bytes 0 to 5.
@@ -245,7 +246,7 @@ namespace ZenraTra
                     for (int j = 0; j < count; j++)
                         writebuffer[j] = msg[i + j];
 
-                    // For less than 16 words, fill in the remaining 0
+                    // A shorter last piece is padded with zeros
                     for (int j = count; j < 16; j++)
                         writebuffer[j] = 0;
 
@@ -266,7 +267,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// String of the send message
+        /// Sends text on this channel as UTF-8
         /// </summary>
         /// <param name="msg"></param>
         public override void Send(string msg)
@@ -281,7 +282,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// Open the asigned connection interface
+        /// Opens the slot
         /// </summary>
         /// <returns></returns>
         public override bool Open()
@@ -292,7 +293,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// Close the asigned connection interface
+        /// Closes the slot
         /// </summary>
         public override void Close()
         {
@@ -302,7 +303,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// Asynchronous event
+        /// Raised with the data of each packet received for this channel
         /// </summary>
         public override event EventDefinitions.OnReceive OnReceiveEvent;
 
@@ -315,7 +316,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// Name of the asigned connection interface
+        /// Name of the slot, as in Slot[3]
         /// </summary>
         public override string Name { get { return Texts.SlotName() + SlotChannelId.ToString() + Texts.CloseBracket(); } }
 

@@ -17,7 +17,7 @@ using System.Windows.Input;
 namespace ZenraTra
 {
     /// <summary>
-    /// The analog console terminal. The current version can only support the string input and output.
+    /// A device terminal on a text box. It sends and shows text only.
     /// </summary>
     public class VDeviceConsole
     {
@@ -56,7 +56,8 @@ namespace ZenraTra
         /// Constructor of the terminal.
         /// </summary>
         /// <param name="conn">Used to connect to the target terminal</param>
-        /// <param name="cbox">Using this TextBox, analog console can display and edit your input and output</param>
+        /// <param name="cbox">Text box for the output, and for the input when combo is null</param>
+        /// <param name="combo">Optional combo box for typed commands and their history</param>
         public VDeviceConsole(IConnection conn, TextBox cbox, ComboBox combo)
         {
             textbox = cbox;
@@ -89,7 +90,7 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// Close awith the terminal.
+        /// Closes the terminal.
         /// </summary>
         public void Close()
         {
@@ -107,10 +108,10 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// This function handles the keyboard input return a key and some specific input processing.
+        /// Sends the last line of the text box when Return is pressed.
+        /// </summary>
         /// <param name="sender">Object type sender.</param>
         /// <param name="e">Key event.</param>
-        /// </summary>
         private void TextBox_KeyDown(object sender, KeyEventArgs e)
         {
             // The key is not marked handled, so the text box still inserts the line break after
@@ -134,13 +135,13 @@ namespace ZenraTra
                         inputstring += results[i];
                     }
                 }
-                //Append the input string to the Variation souce device
+                // Send the command with a line ending
                 Connect.Send(inputstring + Texts.LineEnd());
             }
         }
 
         /// <summary>
-        /// This function handles the keyboard input return a key and some specific input processing.
+        /// Sends the combo box text when Return is pressed and keeps it in the history.
         /// </summary>
         /// <param name="sender">Object type sender.</param>
         /// <param name="e">Key event.</param>
@@ -166,7 +167,7 @@ namespace ZenraTra
         /// This function appends the given data to the textbox.
         /// </summary>
         /// <param name="data">The data received from interface.</param>
-        /// <param name="size">The size of the reveived data.</param>
+        /// <param name="size">The size of the received data.</param>
         private void ReceiveFromInterface(byte[] data, int size)
         {
             if (textbox != null)
@@ -255,11 +256,11 @@ namespace ZenraTra
         }
 
         /// <summary>
-        /// This method waits the given string arrive in the specified number if milliseconds. 
-        /// When the specified time is out, it thinks that it can't reveive the given string.
+        /// Waits up to the given number of milliseconds for received text to end with the given
+        /// string.
         /// </summary>
-        /// <param name="what">The string whith will be be received.</param>
-        /// <param name="timeout">The time out period, if not meet, return false. Otherwise return true.</param>
+        /// <param name="what">The string to wait for.</param>
+        /// <param name="timeout">The time out period; false is returned when it passes first.</param>
         public bool WaitForResponse(string what, int timeout)
         {
             // Polls every 10 ms for up to timeout/10 + 1 rounds, so a timeout of 1000 allows 101
@@ -300,7 +301,7 @@ namespace ZenraTra
             return false;
         }
         /// <summary>
-        /// Clear the comtent of textbox.
+        /// Clears the content of the text box.
         /// </summary>
         private void ClearText()
         {

@@ -16,12 +16,13 @@ using System.Windows;
 namespace ZenraTra
 {
     /// <summary>
-    /// User can re-create output information, others cannot speak and output information, namely the user log on the viewer
+    /// Viewer of the user log: shows the received records that pass the filters
     /// </summary>
     public class VUserLogtextViewer
     {
-        /// When the interface receives data, call the associated VUser display console, not the other.
-        /// Used to connect to the target terminal. This can be USB, RS232, TCP/IP, or a file.
+        /// <summary>
+        /// The console whose connection feeds this viewer
+        /// </summary>
         private VDeviceConsole connect = null;
         /// <summary>
         /// With a filter, the filter condition data will not show
@@ -33,15 +34,15 @@ namespace ZenraTra
         private List<string> nfilter = null;
 
         /// <summary>
-        /// Using this TextBox, terminals can display and edit your input and output
+        /// The text box that shows the records
         /// </summary>
         private TextBox textbox = null;
         /// <summary>
-        /// This directive level, and CMD has nothing to do, which requires production + feature code layer processing, as a permission.
+        /// Level of the content that may be shown, as given to the constructor
         /// </summary>
         private int level = 0;
         /// <summary>
-        /// Emphasis on the string before processing mosaic
+        /// Received text not yet ended by a terminator
         /// </summary>
         private string recContent = string.Empty;
         /// <summary>
