@@ -63,7 +63,7 @@ namespace ZenraTra
         /// <summary>
         /// Prompt before a typed command
         /// </summary>
-        public static string shell() { return "> "; }
+        public static string Prompt() { return "> "; }
 
         /// <summary>
         /// Hex number format

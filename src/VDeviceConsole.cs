@@ -122,11 +122,11 @@ namespace ZenraTra
                 // appended at the end.
                 inputstring = (sender as TextBox).GetLineText((sender as TextBox).LineCount - 1);
 
-                // Text before the first Texts.shell separator is dropped, and later pieces are
+                // Text before the first Texts.Prompt separator is dropped, and later pieces are
                 // joined without it, so A<s>B<s>C, with <s> the separator, sends BC. Empty pieces
                 // are removed, so a line that starts with the separator gives one piece and is
                 // sent whole, separator included.
-                results = inputstring.Split(new string[] { Texts.shell() }, StringSplitOptions.RemoveEmptyEntries);
+                results = inputstring.Split(new string[] { Texts.Prompt() }, StringSplitOptions.RemoveEmptyEntries);
                 if (results.Count() > 1)
                 {
                     inputstring = string.Empty;
