@@ -17,7 +17,7 @@ namespace ZenraTra.Stubs
     /// <summary>
     /// Device stand-in that stores its properties in memory
     /// </summary>
-    public class DeviceStandIn : Connection
+    public class DeviceStandIn : LoopbackConnection
     {
         #region private fields
         private readonly string[] entries;
@@ -27,7 +27,6 @@ namespace ZenraTra.Stubs
         /// </summary>
         private readonly Dictionary<string, string> settings = new Dictionary<string, string>();
         private string selectedKey = string.Empty;
-        private bool open;
         #endregion
 
         #region constructors
@@ -45,28 +44,6 @@ namespace ZenraTra.Stubs
         #endregion
 
         #region Connection
-        public override bool IsOpen { get { return open; } }
-
-        public override string Name { get { return GetType().Name; } }
-
-        public override event EventDefinitions.OnReceive OnReceiveEvent;
-
-        public override Boolean Open()
-        {
-            open = true;
-            return true;
-        }
-
-        public override void Close()
-        {
-            open = false;
-        }
-
-        public override void Send(string msg)
-        {
-            Send(Encoding.UTF8.GetBytes(msg));
-        }
-
         /// <summary>
         /// Takes one frame "{GET " [receiver ","] command ",GET " hex payload "}" CRC "\r" and
         /// answers it.
@@ -75,7 +52,7 @@ namespace ZenraTra.Stubs
         {
             var frame = Encoding.UTF8.GetString(msg);
             var end = frame.IndexOf('}');
-            if (!open || !frame.StartsWith("{GET ") || end < 0)
+            if (!IsOpen || !frame.StartsWith("{GET ") || end < 0)
                 return;
             UInt16 crc;
             if (!UInt16.TryParse(frame.Substring(end + 1).Trim(), NumberStyles.HexNumber, null, out crc) ||
@@ -212,8 +189,7 @@ namespace ZenraTra.Stubs
                 text.Append(b.ToString("X2"));
             var reply = text + "," + ConnectionTools.CRC16(text.ToString(), 0).ToString("X4") + "}";
             var bytes = Encoding.UTF8.GetBytes(reply);
-            if (OnReceiveEvent != null)
-                OnReceiveEvent(bytes, bytes.Length);
+            base.Send(bytes);
         }
         #endregion
     }
