@@ -511,11 +511,7 @@ namespace ZenraTra
             }
             else
             {
-                int cut = 31;
-                while ((Result[cut] & 0xC0) == 0x80) cut--;
-                byte[] bounded = new byte[32];
-                Array.Copy(Result, bounded, cut);
-                return bounded;
+                return PropertyEditorString.CutToField(Result, 32);
             }
         }
 

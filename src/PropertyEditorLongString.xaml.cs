@@ -87,11 +87,7 @@ namespace ZenraTra
 			}
 			else
 			{
-				int cut = 511;
-				while ((arr[cut] & 0xC0) == 0x80) cut--;
-				byte[] bounded = new byte[512];
-				Array.Copy(arr, bounded, cut);
-				return bounded;
+				return PropertyEditorString.CutToField(arr, 512);
 			}
 		}
 

@@ -83,12 +83,21 @@ namespace ZenraTra
 			}
 			else
 			{
-				int cut = 31;
-				while ((arr[cut] & 0xC0) == 0x80) cut--;
-				byte[] bounded = new byte[32];
-				Array.Copy(arr, bounded, cut);
-				return bounded;
+				return CutToField(arr, 32);
 			}
+		}
+
+		/// <summary>
+		/// Keeps the whole UTF-8 characters within the first size - 1 bytes of text that does not
+		/// fit, zero-padded to size bytes, so a terminator always follows.
+		/// </summary>
+		internal static byte[] CutToField(byte[] arr, int size)
+		{
+			int cut = size - 1;
+			while ((arr[cut] & 0xC0) == 0x80) cut--;
+			byte[] bounded = new byte[size];
+			Array.Copy(arr, bounded, cut);
+			return bounded;
 		}
 
 		public string GetString ()
